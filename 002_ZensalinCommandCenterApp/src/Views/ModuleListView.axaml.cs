@@ -1,0 +1,13 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace Zensalin.CommandCenter.App.Views;
+
+public partial class ModuleListView : UserControl
+{
+    public ModuleListView()
+    {
+        // Loads the paired XAML; without this call the view stays empty.
+        InitializeComponent();
+    }
+}
