@@ -39,10 +39,25 @@ namespace Zensalin.CommandCenter.App.Models
         public string? HeaderImagePath { get; set; }
 
         public string? StatusBadgeText { get; set; }
+        public string StatusBadgeBackground { get; set; } = "#E5E7EB"; // Fallback-Grau
+        public string SourceHost { get; set; } = "updates.example";
 
+        public string Sha256 { get; set; } = "";                   // aus manifest
+        public string AssetUrl { get; set; } = "";                 // aus manifest
+        public string Channel { get; set; } = "stable";            // aus manifest
+        public string ReleaseNotes { get; set; } = "";	           // aus manifest
+        public long   SizeBytes { get; set; }                      // aus manifest
+
+        // Empfohlener Pfad (UI)
+        public string? RecommendedPath { get; set; }
         public string? RecommendedText { get; set; }
 
+        // Anzeige: bevorzugt RecommendedPath, sonst RecommendedText
+        public string RecommendedDisplay =>
+            string.IsNullOrWhiteSpace(RecommendedPath) ? (RecommendedText ?? "") : RecommendedPath!;
 
-
+        // Für Templates: HeaderImagePath hat Vorrang, sonst IconPath
+        public string HeaderOrIconPath =>
+            string.IsNullOrWhiteSpace(HeaderImagePath) ? (IconPath ?? "") : HeaderImagePath!;
     }
 }

@@ -2,6 +2,9 @@ using Zensalin.CommandCenter.App.Models;
 
 namespace Zensalin.CommandCenter.App.Services
 {
+    /// <summary>
+    /// Loads and saves settings, and maps each module to its install path.
+    /// </summary>
     public interface IConfigService
     {
         AppConfig Load();
