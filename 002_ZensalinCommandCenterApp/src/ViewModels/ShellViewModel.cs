@@ -23,7 +23,7 @@ public partial class ShellViewModel : ObservableObject, IDisposable
 {
     // neu: globaler Busy-Status + Fortschritt
     [ObservableProperty] private bool isBusy;
-    [ObservableProperty] private double progress; // 0..1
+    [ObservableProperty] private double progress; // 0..100
 
     private readonly IConfigService _cfg;
     private readonly IUpdateSource _upd;
@@ -66,7 +66,10 @@ public partial class ShellViewModel : ObservableObject, IDisposable
         AppTitle = $"Zensalin-Simulation Command Center v{verText}";
 
         // Update-Client mit der Manifest-URL
-        _appUpd = new AppUpdateManager(new AppUpdateService("https://updates.example/releases/command-center/index.json"));
+        var appUpdateManifest = _cfg.Load().appUpdateManifest;
+        _appUpd = new AppUpdateManager(new AppUpdateService(string.IsNullOrWhiteSpace(appUpdateManifest)
+            ? "https://updates.example/releases/command-center/index.json"
+            : appUpdateManifest));
 
         // Einmalig beim Start prüfen
         _ = LoadRemoteIndexAndApplyAsync(showBusy: false);
