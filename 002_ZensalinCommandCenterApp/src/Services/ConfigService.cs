@@ -23,6 +23,8 @@ public class ConfigService : IConfigService
         Directory.CreateDirectory(Path.GetDirectoryName(_userPath)!);
     }
 
+    public string UserSettingsPath => _userPath;
+
     public AppConfig Load()
     {
         var opts = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };

@@ -13,6 +13,8 @@ namespace Zensalin.CommandCenter.App.Services
         string GetModulePath(ModuleId module);
         void SetModulePath(ModuleId module, string path);
         string ResolvePath(string path);
+        /// <summary>The user settings file (appsettings.user.json).</summary>
+        string UserSettingsPath { get; }
 
     }
 }

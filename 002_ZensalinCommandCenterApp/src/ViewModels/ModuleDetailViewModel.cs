@@ -182,7 +182,7 @@ public partial class ModuleDetailViewModel : ObservableObject, IDisposable
             var index = await _upd.GetIndexAsync(cfg);
             if (index is null) return;
 
-            // These keys must match the switch in PrimaryAction. An unknown module here yields an
+            // These keys must match the switch in LoadSelectedManifestAsync. An unknown module here yields an
             // empty key and leaves remote info unchanged, while PrimaryAction throws for the same
             // case.
             var key = Selected.Id switch
@@ -315,27 +315,7 @@ public partial class ModuleDetailViewModel : ObservableObject, IDisposable
             if (string.IsNullOrWhiteSpace(cfg.updateSource))
                 cfg.updateSource = "https://updates.example/updates/index.json";
 
-            var index = await _upd.GetIndexAsync(cfg)
-                       ?? throw new InvalidOperationException("Update index could not be loaded (check updateSource).");
-
-            var key = Selected.Id switch
-            {
-                ModuleId.FmgsMod => "fmgs-mod",
-                ModuleId.Flightmodel => "msfs-flightmodel",
-                ModuleId.Simconnect => "simconnect-shim",
-                ModuleId.Wxr => "wxr-radar",
-                ModuleId.Navdata => "navdata",
-                ModuleId.DoorOverlay => "door",
-                _ => throw new InvalidOperationException("Unknown module key")
-            };
-
-            // Either a missing module key or a missing channel entry aborts. The message names
-            // both and reaches the status bar through the catch below.
-            if (!index.TryGetValue(key, out var ch) || !ch.TryGetValue(cfg.channel, out var entry))
-                throw new InvalidOperationException($"No '{cfg.channel}' entry found for '{key}' in index.json.");
-
-            var manifest = await _upd.GetManifestAsync(entry.manifest, cfg)
-                          ?? throw new InvalidOperationException("Manifest could not be loaded.");
+            var manifest = await LoadSelectedManifestAsync(cfg);
 
             // Manifest values replace the index-derived RemoteVersion so the installer and the UI
             // use the same data.
@@ -433,8 +413,49 @@ public partial class ModuleDetailViewModel : ObservableObject, IDisposable
     }
 
     [RelayCommand]
-    private void OpenReleaseNotes()
+    private async Task OpenReleaseNotes()
     {
+        if (Selected is null) return;
+
+        try
+        {
+            var manifest = await LoadSelectedManifestAsync(_cfg.Load());
+            Selected.ReleaseNotes = manifest.releaseNotes;
+            OnPropertyChanged(nameof(Selected));
+        }
+        catch (Exception ex)
+        {
+            _shell.StatusText = "Error: " + ex.Message;
+        }
+    }
+
+    /// <summary>
+    /// index → the configured channel's entry → manifest of the selected module. Throws with a
+    /// message for the status bar when any step fails.
+    /// </summary>
+    private async Task<ModuleManifest> LoadSelectedManifestAsync(AppConfig cfg)
+    {
+        var index = await _upd.GetIndexAsync(cfg)
+                   ?? throw new InvalidOperationException("Update index could not be loaded (check updateSource).");
+
+        var key = Selected!.Id switch
+        {
+            ModuleId.FmgsMod => "fmgs-mod",
+            ModuleId.Flightmodel => "msfs-flightmodel",
+            ModuleId.Simconnect => "simconnect-shim",
+            ModuleId.Wxr => "wxr-radar",
+            ModuleId.Navdata => "navdata",
+            ModuleId.DoorOverlay => "door",
+            _ => throw new InvalidOperationException("Unknown module key")
+        };
+
+        // Either a missing module key or a missing channel entry aborts. The message names
+        // both and reaches the status bar through the caller's catch.
+        if (!index.TryGetValue(key, out var ch) || !ch.TryGetValue(cfg.channel, out var entry))
+            throw new InvalidOperationException($"No '{cfg.channel}' entry found for '{key}' in index.json.");
+
+        return await _upd.GetManifestAsync(entry.manifest, cfg)
+                      ?? throw new InvalidOperationException("Manifest could not be loaded.");
     }
 
     [RelayCommand]

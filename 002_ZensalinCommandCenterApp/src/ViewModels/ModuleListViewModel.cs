@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Diagnostics;
 using System.IO;
 using System.Text.Json.Nodes;
 using System.Threading;
@@ -316,7 +317,16 @@ namespace Zensalin.CommandCenter.App.ViewModels
         [RelayCommand]
         private void OpenSettings()
         {
-            
+            var path = _cfg.UserSettingsPath;
+            // Noch keine User-Datei: aus den aktuellen Einstellungen anlegen
+            if (!File.Exists(path))
+                _cfg.Save(_cfg.Load());
+
+            Process.Start(new ProcessStartInfo
+            {
+                FileName = path,
+                UseShellExecute = true
+            });
         }
     }
 }
