@@ -57,6 +57,7 @@ public sealed class UpdateServer : IDisposable
         string notes = "", Action<ModuleManifest>? tweak = null)
     {
         var zip = Path.Combine(Root, key + ".zip");
+        File.Delete(zip);
         using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
             foreach (var (name, text) in files)
                 using (var w = new StreamWriter(archive.CreateEntry(name).Open()))
