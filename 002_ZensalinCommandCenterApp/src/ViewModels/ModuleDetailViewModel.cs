@@ -421,7 +421,6 @@ public partial class ModuleDetailViewModel : ObservableObject, IDisposable
         {
             var manifest = await LoadSelectedManifestAsync(_cfg.Load());
             Selected.ReleaseNotes = manifest.releaseNotes;
-            OnPropertyChanged(nameof(Selected));
         }
         catch (Exception ex)
         {
