@@ -165,9 +165,8 @@ namespace Zensalin.CommandCenter.App.ViewModels
 
                 UpdateStatusTexts(m);
             }
-            // ModuleInfo setters raise no notifications, so re-raising SelectedModule makes
-            // bindings re-read the item. ShellViewModel also reassigns ModuleDetail.Selected on
-            // it.
+            // ShellViewModel reassigns ModuleDetail.Selected on this, so the detail view rebinds
+            // the refreshed item.
             OnPropertyChanged(nameof(SelectedModule));
         }
 
