@@ -165,8 +165,7 @@ namespace Zensalin.CommandCenter.App.ViewModels
 
                 UpdateStatusTexts(m);
             }
-            // ShellViewModel reassigns ModuleDetail.Selected on this, so the detail view rebinds
-            // the refreshed item.
+            // Tells listeners of SelectedModule that the selected item was refreshed.
             OnPropertyChanged(nameof(SelectedModule));
         }
 
