@@ -43,6 +43,7 @@ public class InstallTests
         Assert.Equal("Flightmodel (MSFS) removed.", shell.StatusText);
         Assert.Equal(new[] { "other.txt" }, Directory.GetFileSystemEntries(community).Select(Path.GetFileName));
         Assert.False(shell.ModuleDetail.IsInstalled);
+        Assert.Equal("Not installed", shell.ModuleList.SelectedModule!.MiniStatus);
     }
 
     [AvaloniaFact]

@@ -196,7 +196,7 @@ namespace Zensalin.CommandCenter.App.ViewModels
 
       
         /// <summary>
-        /// installed means the folder exists. The version is "—" when the marker file is missing,
+        /// installed means the marker file exists. The version is "—" when the marker file is
         /// unreadable, unparsable or has no version. Any other exception counts as not installed.
         /// </summary>
         private (bool installed, string version) TryReadInstalledVersion(ModuleInfo m)
@@ -226,9 +226,9 @@ namespace Zensalin.CommandCenter.App.ViewModels
                     return (false, "—");
 
                 var jsonPath = Path.Combine(dirFull, ".hcc-module.json");
-                // A folder without a marker file still counts as installed, with unknown version.
+                // Without a marker file nothing is installed there, as in the detail view.
                 if (!File.Exists(jsonPath))
-                    return (true, "—");
+                    return (false, "—");
 
                 string json;
                 try { json = File.ReadAllText(jsonPath); } catch { return (true, "—"); }
