@@ -47,10 +47,11 @@ public class InstallTests
     }
 
     [AvaloniaFact]
-    public async Task SimconnectShim_CopiesOnlyTheDllFoldersFiles()
+    public async Task SimconnectShim_CopiesOnlyTheDllFoldersFiles_AndKeepsTheDownloadInTheTempFolder()
     {
         using var server = new UpdateServer();
-        server.AddModule("simconnect-shim", "1.0.2", new() { ["readme.txt"] = "r", ["bin/SimConnect.dll"] = "d", ["bin/SimConnect.xml"] = "x" });
+        server.AddModule("simconnect-shim", "1.0.2", new() { ["readme.txt"] = "r", ["bin/SimConnect.dll"] = "d", ["bin/SimConnect.xml"] = "x" },
+            tweak: m => m.fileName = "../simconnect-shim.zip");
         var target = Directory.CreateTempSubdirectory("fmgs-server").FullName;
         using var shell = Select(new ShellViewModel(), ModuleId.Simconnect, target);
 
@@ -58,6 +59,9 @@ public class InstallTests
 
         Assert.Equal(new[] { ".hcc-module.json", "SimConnect.dll", "SimConnect.xml" },
             Directory.GetFiles(target).Select(Path.GetFileName).Order());
+        // The download stays in the temp folder, whatever folder the manifest's file name names.
+        Assert.False(File.Exists(Path.Combine(server.Home, "simconnect-shim.zip")));
+        Assert.True(File.Exists(Path.Combine(server.Home, "tmp", "simconnect-shim.zip")));
     }
 
     [AvaloniaFact]

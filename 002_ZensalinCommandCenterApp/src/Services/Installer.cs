@@ -29,7 +29,8 @@ public class Installer : IInstaller
         var tempDir = _cfg.ResolvePath(cfg.tempDir);
         Directory.CreateDirectory(tempDir);
 
-        var dlFile   = Path.Combine(tempDir, manifest.fileName);
+        // Only the name part of the manifest's fileName, so the download stays in tempDir.
+        var dlFile   = Path.Combine(tempDir, Path.GetFileName(manifest.fileName));
         var unzipDir = Path.Combine(tempDir, Path.GetFileNameWithoutExtension(manifest.fileName));
 
         // --- Download ---
