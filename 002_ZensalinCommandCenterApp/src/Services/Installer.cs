@@ -152,7 +152,11 @@ public class Installer : IInstaller
             var json = JsonSerializer.Serialize(meta, new JsonSerializerOptions { WriteIndented = true });
             File.WriteAllText(metaPath, json);
         }
-        catch { /* non-fatal */ }
+        catch (Exception ex)
+        {
+            // Without the metadata the module reads as not installed and Remove finds nothing to remove.
+            throw new InvalidOperationException("Install metadata could not be written: " + ex.Message, ex);
+        }
 
         progress.Report(100);
     }
