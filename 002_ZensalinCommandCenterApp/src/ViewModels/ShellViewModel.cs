@@ -203,6 +203,9 @@ public partial class ShellViewModel : ObservableObject, IDisposable
             _refreshCts?.Cancel();
             _timer?.Dispose();
             _refreshCts?.Dispose();
+            // The owned view models stop their own timers and messenger registration.
+            ModuleList.Dispose();
+            ModuleDetail.Dispose();
         }
         catch { }
     }
