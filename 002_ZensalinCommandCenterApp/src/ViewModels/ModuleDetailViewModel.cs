@@ -331,6 +331,7 @@ public partial class ModuleDetailViewModel : ObservableObject, IDisposable
             IsBusy = true;
             Progress = 0;
             _shell.IsBusy = true;
+            _cts?.Dispose();
             _cts = new CancellationTokenSource();
 
             // Progress<T> posts each report to the synchronization context captured when it was
@@ -555,6 +556,7 @@ public partial class ModuleDetailViewModel : ObservableObject, IDisposable
     public void Dispose()
     {
         _cts?.Cancel();
+        _cts?.Dispose();
         _timer?.Dispose();
     }
 }
