@@ -467,7 +467,7 @@ public partial class ModuleDetailViewModel : ObservableObject, IDisposable
         var exe = Path.Combine(_cfg.GetAppRoot(), "tools", "wxr-writer", "WxrWriter.exe");
         // Does nothing when the executable is absent; no status is shown.
         if (File.Exists(exe))
-            Process.Start(new ProcessStartInfo { FileName = exe, WorkingDirectory = Path.GetDirectoryName(exe)! });
+            Process.Start(new ProcessStartInfo { FileName = exe, WorkingDirectory = Path.GetDirectoryName(exe)! })?.Dispose();
     }
 
     [RelayCommand]
@@ -530,7 +530,7 @@ public partial class ModuleDetailViewModel : ObservableObject, IDisposable
             {
                 FileName = p,
                 UseShellExecute = true
-            });
+            })?.Dispose();
         }
     }
 

@@ -324,7 +324,7 @@ namespace Zensalin.CommandCenter.App.ViewModels
             {
                 FileName = path,
                 UseShellExecute = true
-            });
+            })?.Dispose();
         }
     }
 }

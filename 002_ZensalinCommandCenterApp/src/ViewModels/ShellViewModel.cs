@@ -223,7 +223,7 @@ public partial class ShellViewModel : ObservableObject, IDisposable
             {
                 FileName = DonationUrl,
                 UseShellExecute = true
-            });
+            })?.Dispose();
             StatusText = "Öffne PayPal…";
         }
         catch (Exception ex)
