@@ -12,6 +12,7 @@ public class ConfigService : IConfigService
 {
     private readonly string _defaultsPath; // Configuration/appsettings.json (Base)
     private readonly string _userPath;     // %LOCALAPPDATA%\ZensalinCommandCenter\appsettings.user.json
+    private bool _userUnreadable;          // the last Load could not read an existing user file
 
     public ConfigService()
     {
@@ -29,6 +30,7 @@ public class ConfigService : IConfigService
     {
         var opts = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
         AppConfig cfg = new();
+        _userUnreadable = false;
 
         try
         {
@@ -48,6 +50,7 @@ public class ConfigService : IConfigService
         catch
         {
             cfg = new AppConfig(); // resilienter Fallback
+            _userUnreadable = File.Exists(_userPath);
         }
 
         if (string.IsNullOrWhiteSpace(cfg.updateSource))
@@ -76,6 +79,8 @@ public class ConfigService : IConfigService
     public void SetModulePath(ModuleId id, string path)
     {
         var cfg = Load();
+        // Saving the defaults over a user file that could not be read would lose its settings.
+        if (_userUnreadable) return;
         cfg.modulePaths ??= new(StringComparer.OrdinalIgnoreCase);
         var key = KeyFor(id);
         cfg.modulePaths[key] = path ?? "";
