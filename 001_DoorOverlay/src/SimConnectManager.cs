@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Timers;
@@ -171,10 +170,7 @@ namespace DoorOverlay
                     _sc.AddToDataDefinition(def, $"EXIT OPEN:{i}", "bool",
                         SIMCONNECT_DATATYPE.INT32, 0.0f, SimConnect.SIMCONNECT_UNUSED);
 
-                    // RegisterDataDefnStruct<SingleInt32>(def)
-                    var mi = typeof(SimConnect).GetMethod("RegisterDataDefnStruct", BindingFlags.Public | BindingFlags.Instance);
-                    // If the method is not found, mi is null and this step is skipped.
-                    mi?.MakeGenericMethod(typeof(SingleInt32)).Invoke(_sc, new object[] { def });
+                    _sc.RegisterDataDefineStruct<SingleInt32>(def);
 
                     // With SECOND and the DEFAULT flag, the value is sent once per second for as
                     // long as the link lasts.

@@ -45,7 +45,7 @@ namespace Microsoft.FlightSimulator.SimConnect
         public void AddToDataDefinition(Enum defineId, string datumName, string unitsName,
             SIMCONNECT_DATATYPE datumType, float epsilon, uint datumId) { }
 
-        public void RegisterDataDefnStruct<T>(Enum defineId) { }
+        public void RegisterDataDefineStruct<T>(Enum defineId) { }
 
         public void RequestDataOnSimObject(Enum requestId, Enum defineId, uint objectId, SIMCONNECT_PERIOD period,
             SIMCONNECT_DATA_REQUEST_FLAG flags, uint origin, uint interval, uint limit) { }
