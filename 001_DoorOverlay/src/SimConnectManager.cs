@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
-using System.Timers;
 using Microsoft.FlightSimulator.SimConnect;
 
 namespace DoorOverlay
@@ -162,7 +161,7 @@ namespace DoorOverlay
             if (_sc == null) return;
             try
             {
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < DoorOpen.Length; i++)
                 {
                     // Definition i and request i share the value i, so a request ID in OnData maps
                     // directly to door index 0 to 5.
@@ -188,17 +187,17 @@ namespace DoorOverlay
         {
             int id = (int)data.dwRequestID;
             // IDs outside 0 to 5 are dropped, so DoorOpen is never indexed out of range.
-            if (id < 0 || id >= 6) return;
+            if (id < 0 || id >= DoorOpen.Length) return;
             try
             {
                 // dwData is object[] — extract first element
-                var raw = ((object[])data.dwData)[0];
+                var raw = data.dwData[0];
                 // Any nonzero value counts as open, whether it arrives as the struct or as a boxed
                 // number.
                 if (raw is SingleInt32 s)
                     DoorOpen[id] = s.Value != 0;
                 else
-                    DoorOpen[id] = Convert.ToInt32(((object[])data.dwData)[0]) != 0;
+                    DoorOpen[id] = Convert.ToInt32(raw) != 0;
             }
             catch { }
         }
