@@ -1,7 +1,3 @@
-using System.Text.Json;
-using AvRt = Avalonia.Threading;
-using Zensalin.CommandCenter.App.Services;
-
 namespace Zensalin.CommandCenter.App.Models;
 
 /// <summary>
