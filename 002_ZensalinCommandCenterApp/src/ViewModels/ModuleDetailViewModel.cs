@@ -349,7 +349,6 @@ public partial class ModuleDetailViewModel : ObservableObject, IDisposable
             {
                 var wxrDir = Path.Combine(_cfg.GetAppRoot(), "tools", "wxr-writer");
                 var exe = Path.Combine(wxrDir, "WxrWriter.exe");
-                var workDir = Path.GetDirectoryName(exe)!;
 
                 var folder = ShortcutAllUsers ? Environment.SpecialFolder.CommonDesktopDirectory : Environment.SpecialFolder.DesktopDirectory;
                 var name = string.IsNullOrWhiteSpace(ShortcutName) ? "WXR Writer" : ShortcutName;
@@ -358,11 +357,11 @@ public partial class ModuleDetailViewModel : ObservableObject, IDisposable
                 var shortcutPath = Path.Combine(Environment.GetFolderPath(folder), name + ".lnk");
 
                 string? icon = null;
-                var ico = Path.Combine(workDir, "assets", "wxr.ico");
+                var ico = Path.Combine(wxrDir, "assets", "wxr.ico");
                 // The icon is optional and passed as null when the file is absent.
                 if (File.Exists(ico)) icon = ico;
 
-                ShortcutUtil.CreateWindowsShortcut(shortcutPath, exe, ShortcutArgs ?? "", workDir, icon, ShortcutRunAsAdmin);
+                ShortcutUtil.CreateWindowsShortcut(shortcutPath, exe, ShortcutArgs ?? "", wxrDir, icon, ShortcutRunAsAdmin);
             }
 
             // RefreshLocalState then rereads the marker file and overwrites LocalVersion with what

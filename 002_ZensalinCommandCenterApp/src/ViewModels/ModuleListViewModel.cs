@@ -66,7 +66,6 @@ namespace Zensalin.CommandCenter.App.ViewModels
             // Clearing first means a repeated call rebuilds the list instead of appending
             // duplicates.
             Modules.Clear();
-           var root = _cfg.GetAppRoot();
 
             // Jeehell 
             Modules.Add(new ModuleInfo
@@ -221,11 +220,10 @@ namespace Zensalin.CommandCenter.App.ViewModels
                 if (!IsLikelyPathValid(dir))
                     return (false, "—");
 
-                var dirFull = dir;
-                if (!Directory.Exists(dirFull))
+                if (!Directory.Exists(dir))
                     return (false, "—");
 
-                var jsonPath = Path.Combine(dirFull, ".hcc-module.json");
+                var jsonPath = Path.Combine(dir, ".hcc-module.json");
                 // Without a marker file nothing is installed there, as in the detail view.
                 if (!File.Exists(jsonPath))
                     return (false, "—");
@@ -280,13 +278,13 @@ namespace Zensalin.CommandCenter.App.ViewModels
         /// </summary>
         private void RefreshAllSafe()
         {
-            if (Avalonia.Threading.Dispatcher.UIThread.CheckAccess())
+            if (Dispatcher.UIThread.CheckAccess())
             {
                 try { RefreshAll(); } catch { }
             }
             else
             {
-                Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                Dispatcher.UIThread.Post(() =>
                 {
                     try { RefreshAll(); } catch { }
                 });

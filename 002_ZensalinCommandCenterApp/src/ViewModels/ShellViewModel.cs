@@ -19,7 +19,7 @@ namespace Zensalin.CommandCenter.App.ViewModels;
 
 public partial class ShellViewModel : ObservableObject, IDisposable
 {
-    // neu: globaler Busy-Status + Fortschritt
+    // globaler Busy-Status + Fortschritt
     [ObservableProperty] private bool isBusy;
     [ObservableProperty] private double progress; // 0..100
 
@@ -272,8 +272,7 @@ public partial class ShellViewModel : ObservableObject, IDisposable
 
         var dlg = new UpdateConfirmDialog(title, body);
         // Closing the dialog without a result yields false.
-        var result = await dlg.ShowDialog<bool>(app.MainWindow);
-        return result;
+        return await dlg.ShowDialog<bool>(app.MainWindow);
     }
 
 

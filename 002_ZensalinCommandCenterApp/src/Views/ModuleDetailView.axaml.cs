@@ -7,6 +7,6 @@ public partial class ModuleDetailView : UserControl
     public ModuleDetailView()
     {
         // Loads the paired markup; without it, the view stays empty.
-        InitializeComponent(true);
+        InitializeComponent();
     }
 }
